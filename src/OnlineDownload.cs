@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace Oto.OnlineSetup {
 internal static class OnlineDownload {
- internal static readonly Uri Origin=new Uri("https://setup-host.example");
+ internal static readonly Uri Origin=new Uri("https://setup.example");
  internal static async Task FetchAsync(HttpClient client,Uri uri,string path,long size,string sha256,Action<long,long> progress,CancellationToken cancellation){
   // Rejects any address off the fixed host and download path, and any size outside 1 byte to 2
   // GiB, before a request is made.

@@ -17,7 +17,7 @@ namespace Oto.OnlineSetup
     static class OnlineInfo
     {
         internal const string ProductVersion = "0.3.0";
-        internal const string Url = "https://downloads.example/downloads/OBSABEX-OTO-Setup-x64-20261014-002535-877d8390.exe";
+        internal const string Url = "https://setup.example/downloads/OBSABEX-OTO-Setup-x64-20261014-002535-877d8390.exe";
         internal const string Sha256 = "B29BA2F3905BCDFDEBBF51325D9977327C54CCFBBB4C1DC1929CD0CD4943227A";
         internal const long Size = 300393984;
         internal const long ExpandedBytes = 674762485;
