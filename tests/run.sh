@@ -17,11 +17,11 @@ verify_local_download() { head -c 4096 /dev/urandom > "$OUT/made.bin"; mono "$EX
 audit_ui() { mono "$EXE" --audit-ui "$OUT/audit" && [ "$(ls "$OUT"/audit/*.png | wc -l)" = 30 ] && [ "$(grep -c '^PASS ' "$OUT/audit/results.txt")" = 30 ]; }
 bad_arguments() { mono "$EXE" --unknown; [ $? = 2 ] || return 1; mono "$EXE" --self-test; [ $? = 2 ]; }
 window() {
-  mono "$EXE" & local pid=$! rc
+  mono "$EXE" & local pid=$!
   poll 'xwininfo -root -tree | grep -q "· Installer online\""' && poll 'shown "Unduh dan lanjutkan"' && click "Unduh dan lanjutkan" \
     && poll 'shown "Memerlukan Windows 10 versi 2004+ atau Windows 11 x64."' && click Tutup && poll "! kill -0 $pid 2>/dev/null"
   if kill -0 $pid 2>/dev/null; then kill $pid; wait $pid; return 1; fi
-  wait $pid; rc=$?; [ $rc = 0 ]
+  wait $pid
 }
 check self_test; check verify_local_download; check audit_ui; check bad_arguments; check window
 echo "$passed passed, $failed failed"
