@@ -14,5 +14,5 @@ internal static class OnlinePlatform {
  /// The native call reports the real processor architecture even when this process runs under
  /// 32-bit emulation.
  /// </summary>
- internal static bool Supported(){if(Environment.OSVersion.Platform!=PlatformID.Win32NT)return false;SystemInfo info;GetNativeSystemInfo(out info);return Environment.OSVersion.Platform==PlatformID.Win32NT && Accept(info.Architecture,Environment.OSVersion.Version);}
+ internal static bool Supported(){if(Environment.OSVersion.Platform!=PlatformID.Win32NT)return false;SystemInfo info;GetNativeSystemInfo(out info);return Accept(info.Architecture,Environment.OSVersion.Version);}
 }}
