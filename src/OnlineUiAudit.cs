@@ -42,7 +42,7 @@ namespace Oto.OnlineSetup
                         // Bounds are converted through screen coordinates so nested controls are
                         // measured in the window's client space.
                         var rectangle = window.RectangleToClient(action.RectangleToScreen(action.ClientRectangle));
-                        if (!window.ClientRectangle.Contains(rectangle) || action.AccessibleName.Length == 0) throw new Exception("Action outside viewport " + width + "x" + height);
+                        if (!window.ClientRectangle.Contains(rectangle) || string.IsNullOrEmpty(action.AccessibleName)) throw new Exception("Action outside viewport " + width + "x" + height);
                     }
                     window.Activate();
                     accept.Select();
