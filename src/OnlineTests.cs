@@ -34,13 +34,13 @@ namespace Oto.OnlineSetup
                 {
                     // The size and hash passed here must match the file given as source, otherwise
                     // FetchAsync or Verify throws and the run reports FAIL.
-                    OnlineDownload.FetchAsync(client, new Uri("https://setup.example/downloads/OBSABEX-OTO-Setup-x64-20261014-002535-877d8390.exe"), destination, 300393984L, "B29BA2F3905BCDFDEBBF51325D9977327C54CCFBBB4C1DC1929CD0CD4943227A",
+                    OnlineDownload.FetchAsync(client, new Uri(OnlineInfo.Url), destination, OnlineInfo.Size, OnlineInfo.Sha256,
                         (done, size) => total = done, CancellationToken.None).GetAwaiter().GetResult();
                 }
-                OnlineDownload.Verify(destination, 300393984L, "B29BA2F3905BCDFDEBBF51325D9977327C54CCFBBB4C1DC1929CD0CD4943227A");
+                OnlineDownload.Verify(destination, OnlineInfo.Size, OnlineInfo.Sha256);
                 // The progress callback must end at exactly the pinned size, so a download that
                 // stops early but still reports success is caught here.
-                if (total != 300393984L) throw new Exception("full payload progress mismatch");
+                if (total != OnlineInfo.Size) throw new Exception("full payload progress mismatch");
                 File.WriteAllText(Path.Combine(output, "results.txt"), "PASS actual full offline installer streamed through online downloader: " + total + " bytes; exact pinned SHA256. Transport is a local HTTP handler; no public HTTPS, installer execution or installation.");
                 return 0;
             }
