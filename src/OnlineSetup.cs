@@ -62,12 +62,12 @@ namespace Oto.OnlineSetup
             {
                 // The folder is refused if it or any parent is a reparse point. Inheritance is cut
                 // and only the current user gets full control, inherited by files and subfolders.
-                NoLinks(folder);var sddl=new DirectorySecurity();sddl.SetAccessRuleProtection(true,false);
-                sddl.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User,FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));
+                NoLinks(folder);var security=new DirectorySecurity();security.SetAccessRuleProtection(true,false);
+                security.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User,FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));
                 // Free space must hold the package twice plus its expanded size and 256 MiB of
                 // headroom. Example: 300393984*2 + 674762485 + 268435456 = 1543985909 bytes, about
                 // 1.44 GiB.
-                Directory.CreateDirectory(folder,sddl);var drive=new DriveInfo(Path.GetPathRoot(folder));if(drive.AvailableFreeSpace<OnlineInfo.Size*2+OnlineInfo.ExpandedBytes+(256L<<20))throw new IOException("space");
+                Directory.CreateDirectory(folder,security);var drive=new DriveInfo(Path.GetPathRoot(folder));if(drive.AvailableFreeSpace<OnlineInfo.Size*2+OnlineInfo.ExpandedBytes+(256L<<20))throw new IOException("space");
                 // Busy is set only after the platform, folder and space checks pass, so a failure
                 // there leaves the window closable.
                 busy=canCancel=true;primary.Enabled=false;cancel.Text="Batalkan";cancellation?.Dispose();cancellation=new CancellationTokenSource();
