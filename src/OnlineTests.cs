@@ -88,11 +88,11 @@ namespace Oto.OnlineSetup
                 };
                 // The handler returns the same response object on every call, so each client built
                 // here should be used for only one fetch.
-                Func<HttpResponseMessage, HttpClient> responseFactory = response => new HttpClient(new Handler((request, cancellation) => Task.FromResult(response)));
+                Func<HttpResponseMessage, HttpClient> clientFactory = response => new HttpClient(new Handler((request, cancellation) => Task.FromResult(response)));
                 // Each attempt writes to its own numbered file, so a failed attempt cannot leave a
                 // partial file that a later check then reads.
                 Func<string> path = () => Path.Combine(output, "attempt-" + (++counter) + ".bin");
-                using (HttpClient good = responseFactory(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) }))
+                using (HttpClient good = clientFactory(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) }))
                 {
                     long done = 0;
                     var destination = path();
@@ -106,16 +106,16 @@ namespace Oto.OnlineSetup
                     File.WriteAllText(destination, "tamper");
                     rejects(() => { OnlineDownload.Verify(destination, bytes.Length, hash); return Task.CompletedTask; }, "tamper before execute");
                 }
-                using (var http = responseFactory(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) }))
+                using (var http = clientFactory(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) }))
                     rejects(() => OnlineDownload.FetchAsync(http, uri, path(), bytes.Length, new string('a', 64), (_, __) => { }, CancellationToken.None), "bad hash");
-                using (var http = responseFactory(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) }))
+                using (var http = clientFactory(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) }))
                     rejects(() => OnlineDownload.FetchAsync(http, uri, path(), bytes.Length + 1, hash, (_, __) => { }, CancellationToken.None), "wrong advertised length");
                 // This content reports no length, so the size check must come from counting
                 // streamed bytes. Length+1 catches a payload that is too short, and length-1 below
                 // catches one that is too long.
-                using (var http = responseFactory(new HttpResponseMessage(HttpStatusCode.OK) { Content = new UnknownLengthContent(bytes) }))
+                using (var http = clientFactory(new HttpResponseMessage(HttpStatusCode.OK) { Content = new UnknownLengthContent(bytes) }))
                     rejects(() => OnlineDownload.FetchAsync(http, uri, path(), bytes.Length + 1, hash, (_, __) => { }, CancellationToken.None), "truncated chunked payload");
-                using (var http = responseFactory(new HttpResponseMessage(HttpStatusCode.OK) { Content = new UnknownLengthContent(bytes) }))
+                using (var http = clientFactory(new HttpResponseMessage(HttpStatusCode.OK) { Content = new UnknownLengthContent(bytes) }))
                     rejects(() => OnlineDownload.FetchAsync(http, uri, path(), bytes.Length - 1, hash, (_, __) => { }, CancellationToken.None), "oversized chunked payload");
 
                 int attempts = 0;
@@ -128,19 +128,19 @@ namespace Oto.OnlineSetup
                     results.Add("PASS transient failure succeeds on exactly one bounded retry");
                 }
                 // A 302 answer must be refused even though it carries the correct bytes.
-                using (var http = responseFactory(new HttpResponseMessage(HttpStatusCode.Found) { Content = new ByteArrayContent(bytes) }))
+                using (var http = clientFactory(new HttpResponseMessage(HttpStatusCode.Found) { Content = new ByteArrayContent(bytes) }))
                     rejects(() => OnlineDownload.FetchAsync(http, uri, path(), bytes.Length, hash, (_, __) => { }, CancellationToken.None), "redirect");
                 // The final URI points at a different host, which must fail even though the
                 // payload matches.
-                using (var http = responseFactory(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes), RequestMessage = new HttpRequestMessage(HttpMethod.Get, "https://evil.invalid/setup.exe") }))
+                using (var http = clientFactory(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes), RequestMessage = new HttpRequestMessage(HttpMethod.Get, "https://evil.invalid/setup.exe") }))
                     rejects(() => OnlineDownload.FetchAsync(http, uri, path(), bytes.Length, hash, (_, __) => { }, CancellationToken.None), "cross-origin final URI");
                 using (var http = new HttpClient(new Handler((request, cancellation) => { throw new HttpRequestException("offline"); })))
                     rejects(() => OnlineDownload.FetchAsync(http, uri, path(), bytes.Length, hash, (_, __) => { }, CancellationToken.None), "offline bounded retry");
-                using (var http = responseFactory(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) }))
+                using (var http = clientFactory(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) }))
                     foreach (string bad in new[] { "http://setup.example/downloads/OBSABEX-OTO-Setup-x64-a.exe", "https://evil.invalid/downloads/OBSABEX-OTO-Setup-x64-a.exe", uri + "?id=user", "https://setup.example:444/downloads/OBSABEX-OTO-Setup-x64-a.exe" })
                         rejects(() => OnlineDownload.FetchAsync(http, new Uri(bad), path(), bytes.Length, hash, (_, __) => { }, CancellationToken.None), "URL allowlist " + counter);
                 using (var source = new CancellationTokenSource())
-                using (var http = responseFactory(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) }))
+                using (var http = clientFactory(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) }))
                 {
                     // The token is cancelled before the call, so the Handler's
                     // ThrowIfCancellationRequested or an earlier check must stop it.
@@ -148,7 +148,7 @@ namespace Oto.OnlineSetup
                     rejects(() => OnlineDownload.FetchAsync(http, uri, path(), bytes.Length, hash, (_, __) => { }, source.Token), "cancel before request");
                 }
                 using (var source = new CancellationTokenSource())
-                using (var http = responseFactory(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) }))
+                using (var http = clientFactory(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) }))
                     rejects(() => OnlineDownload.FetchAsync(http, uri, path(), bytes.Length, hash, (_, __) => source.Cancel(), source.Token), "cancel after final byte before execute");
                 if (Environment.Version.Major != 4) throw new Exception("Not Framework CLR4");
                 results.Add("PASS Framework CLR4 bootstrap; no .NET10 dependency");
