@@ -2,6 +2,7 @@
 # Builds OnlineSetup.exe and runs each job as a user does, under Xvfb where there is no display.
 set -u
 cd "$(dirname "$0")/.."
+export LC_ALL=C.UTF-8 # xwininfo prints the window title's UTF-8 only under a UTF-8 locale
 [ -n "${DISPLAY:-}" ] || exec xvfb-run -a bash "$0" "$@"
 dotnet build -c Release -nologo -v q >/dev/null || { echo "FAIL build"; echo "0 passed, 1 failed"; exit 1; }
 EXE=bin/Release/net48/OnlineSetup.exe OUT=tests/out passed=0 failed=0
